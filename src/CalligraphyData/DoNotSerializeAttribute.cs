@@ -1,0 +1,14 @@
+using Microsoft.Data.OData.Query.SemanticAst;
+using System;
+using System.Linq.Expressions;
+
+namespace CalligraphyEditor.CalligraphyData
+{
+    /// <summary>
+    /// Marks only properties; placing it on a class or field fails to compile.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class DoNotSerializeAttribute : Attribute
+    {
+    }
+}

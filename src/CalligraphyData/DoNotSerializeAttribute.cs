@@ -1,4 +1,3 @@
-using Microsoft.Data.OData.Query.SemanticAst;
 using System;
 using System.Linq.Expressions;
 

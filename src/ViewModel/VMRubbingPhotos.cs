@@ -90,6 +90,7 @@ namespace CalligraphyEditor.ViewModel
             photoDic = PhotoHelper.FilePathsToNums(photoPathes);
             txtDic = PhotoHelper.FilePathsToNums(txtPathes);
 
+            ObservableCollection<T_RubbingPhoto> uploads = new ObservableCollection<T_RubbingPhoto>();
             // Assumes the numbers run from 1 to Count with no gap: with pages 1, 2 and 4, Count is
             // 3 and photoDic[3] throws KeyNotFoundException.
             for (int i = 1; i <= photoDic.Count; i++)
@@ -105,11 +106,12 @@ namespace CalligraphyEditor.ViewModel
                 t_rubbingPhoto.Text = PhotoHelper.GetText(i, txtDic);
                 t_photo.T_RubbingPhoto.Add(t_rubbingPhoto);
                 _ocl.Add(t_rubbingPhoto);
+                uploads.Add(t_rubbingPhoto);
                 _r.T_RubbingPhoto.Add(t_rubbingPhoto);
             }
-            // The window gets the live collection, so it also lists photos loaded before the
-            // upload.
-            ShowPhotoes photosList = new ShowPhotoes(_ocl);
+            // The window gets only the records made here, so it adds none that the context
+            // already tracks.
+            ShowPhotoes photosList = new ShowPhotoes(uploads);
             photosList.Show();
             return errorMsg;
         }

@@ -64,6 +64,8 @@ namespace CalligraphyEditor
 
         private void btn_rubbingPhotos_Click(object sender, RoutedEventArgs e)
         {
+            if (_rubbings.Cvs.View.CurrentItem == null)
+                return;
             ShowPage(new DevRubbingPhotos((T_Rubbing)_rubbings.Cvs.View.CurrentItem));
         }
 

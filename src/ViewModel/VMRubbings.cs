@@ -60,16 +60,19 @@ namespace CalligraphyEditor.ViewModel
 
         public void Save()
         {
-            // Only the selected rubbing is sent. A rubbing must be selected: UpdateObject rejects
-            // null.
+            // Only the selected rubbing is sent; with none selected there is nothing to save.
+            if (_cvs.View.CurrentItem == null)
+                return;
             App.Entities.UpdateObject(_cvs.View.CurrentItem);
             App.Entities.SaveChanges();
         }
 
         public void Delete()
         {
-            // With nothing selected, t is null and the next line throws.
+            // With nothing selected there is nothing to delete.
             var t = _cvs.View.CurrentItem as T_Rubbing;
+            if (t == null)
+                return;
             t.IsDeleted = true;
             App.Entities.UpdateObject(t);
             App.Entities.SaveChanges();
@@ -77,15 +80,17 @@ namespace CalligraphyEditor.ViewModel
         }
 
         /// <summary>
-        /// Returns false when no photo came back from browsing and uploading, and true once the
-        /// selected rubbing is saved with it.
+        /// Returns false when no rubbing is selected, so nothing is uploaded, or when no photo came
+        /// back from browsing and uploading, and true once the selected rubbing is saved with it.
         /// </summary>
         public bool UploadPhoto()
         {
+            T_Rubbing t_rubbing = _cvs.View.CurrentItem as T_Rubbing;
+            if (t_rubbing == null)
+                return false;
             T_Photo resultPhoto = PhotoHelper.BrowserAndUploadPhoto();
             if (resultPhoto != null)
             {
-                T_Rubbing t_rubbing = _cvs.View.CurrentItem as T_Rubbing;
                 t_rubbing.PhotoID = resultPhoto.ID;
                 t_rubbing.T_Photo = resultPhoto;
                 resultPhoto.T_Rubbing.Add(t_rubbing);

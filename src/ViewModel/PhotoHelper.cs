@@ -20,9 +20,10 @@ namespace CalligraphyEditor.ViewModel
             T_Photo photo = null;
             if (dialog.ShowDialog() == true)
             {
-                FileStream fileStream = new FileStream(dialog.FileName, FileMode.Open);
-                photo = UploadPhoto(fileStream);
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(dialog.FileName, FileMode.Open))
+                {
+                    photo = UploadPhoto(fileStream);
+                }
             }
             return photo;
         }
@@ -173,9 +174,10 @@ namespace CalligraphyEditor.ViewModel
             T_Photo photo = new T_Photo();
             try
             {
-                FileStream stream = new FileStream(filePath, FileMode.Open);
-                photo = UploadPhoto(stream);
-                stream.Close();
+                using (FileStream stream = new FileStream(filePath, FileMode.Open))
+                {
+                    photo = UploadPhoto(stream);
+                }
             }
             catch (IOException e)
             {

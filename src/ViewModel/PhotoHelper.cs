@@ -193,7 +193,6 @@ namespace CalligraphyEditor.ViewModel
             string extension = GetExtensionName(fileStream.Name);
             // The content type is built from the extension, e.g. "jpg" gives "image/jpg".
             photo.ContentType = "image/" + extension;
-            App.Entities.AddToT_Photo(photo);
             BitmapImage bmpImage = new BitmapImage();
             bmpImage.BeginInit();
             bmpImage.StreamSource = fileStream;
@@ -208,8 +207,10 @@ namespace CalligraphyEditor.ViewModel
             photo.Size = "raw";
             fileStream.Seek(0, SeekOrigin.Begin);
             string fileName = GetSafeFileName(fileStream.Name).Trim();
-            // The file is attached as the media resource of the entity and sent by SaveChanges
-            // with the given content type and slug.
+            // The photo joins the context only once the image has decoded, so a file that fails
+            // leaves nothing pending. The file is attached as the media resource of the entity and
+            // sent by SaveChanges with the given content type and slug.
+            App.Entities.AddToT_Photo(photo);
             App.Entities.SetSaveStream(photo, fileStream, true, photo.ContentType, fileName);
             try
             {
@@ -251,11 +252,11 @@ namespace CalligraphyEditor.ViewModel
             }
             catch (Exception e)
             {
-                //为了避免添加附件时出错弹出MessageBox，这里直接输出到调试器
+                //为了避免添加附件时出错弹出MessageBox，这里输出到调试器，撤下未保存的photo，再把错误交给调用者
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                App.Entities.Detach(photo);
+                throw;
             }
-            // The photo is returned even when saving failed, so callers may receive an entity with
-            // ID 0.
             return photo;
         }
 

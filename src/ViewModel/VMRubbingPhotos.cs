@@ -162,6 +162,8 @@ namespace CalligraphyEditor.ViewModel
                 }
                 catch (System.Data.Services.Client.DataServiceRequestException)
                 {
+                    // The failed record leaves the shared context, so no later save sends it again.
+                    App.Entities.Detach(t_RubbingPhoto);
                     var result = MessageBox.Show("上传失败,是否继续上传", "上传失败", MessageBoxButton.OKCancel);
                     if (result.Equals(MessageBoxResult.Cancel))
                     {

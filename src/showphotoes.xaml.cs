@@ -76,10 +76,10 @@ namespace CalligraphyEditor
             ContentPresenter myContentPresenter = FindVisualChild<ContentPresenter>(item);
             DataTemplate myDataTemplate = myContentPresenter.ContentTemplate;
             ProgressBar pb = (ProgressBar)myDataTemplate.FindName("pgb_photo", myContentPresenter);//这里的pgb_photo就是模板中控件的名字
-            // Values below the photo count are a per-photo percentage; values at or above it
-            // encode a finished photo index offset by the count, e.g. with 5 photos a report of 7
-            // means 3 photos done.
-            if (e.ProgressPercentage >= rubbingPhotoes.Count)
+            // A report without state is a per-photo step; one that carries the finished record
+            // encodes its index offset by the count, e.g. with 5 photos a report of 7 means 3
+            // photos done.
+            if (e.UserState != null)
             {
                 // Moving the selection advances the per-photo bar to the next row; after the last
                 // photo the index equals the count and no row is selected.

@@ -131,8 +131,8 @@ namespace CalligraphyEditor.ViewModel
             {
                 #region //发送当前张数
 
-                // The values 1, 2 and 3 mark steps, and count + i is sent after them. With count
-                // 10 and i 1 the handler gets 11, so it must tell steps from totals.
+                // The values 1, 2 and 3 mark steps, and count + i is sent after them with the
+                // record as its state, which tells a total from a step whatever the count.
                 checkProgress = 1;
                 worker.ReportProgress(checkProgress);
                 #endregion
@@ -156,7 +156,7 @@ namespace CalligraphyEditor.ViewModel
                     checkProgress = 3;
                     worker.ReportProgress(checkProgress);//显示总进度完成百分比
 
-                    worker.ReportProgress((count + i));//显示总进度完成百分比
+                    worker.ReportProgress((count + i), t_RubbingPhoto);//显示总进度完成百分比
 
 
                 }

@@ -71,7 +71,8 @@ namespace CalligraphyEditor
         void bgw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // The container of the selected item is the row whose template progress bar receives
-            // per-photo progress, so SelectedIndex must point at the photo being uploaded.
+            // per-photo progress, so SelectedIndex must point at the photo being uploaded. The list
+            // does not virtualize, so rows scrolled out of view have their containers too.
             ListBoxItem item = (ListBoxItem)(ltb_show.ItemContainerGenerator.ContainerFromItem(ltb_show.SelectedItem));
             ContentPresenter myContentPresenter = FindVisualChild<ContentPresenter>(item);
             DataTemplate myDataTemplate = myContentPresenter.ContentTemplate;

@@ -91,8 +91,8 @@ namespace CalligraphyEditor.ViewModel
             txtDic = PhotoHelper.FilePathsToNums(txtPathes);
 
             ObservableCollection<T_RubbingPhoto> uploads = new ObservableCollection<T_RubbingPhoto>();
-            // Assumes the numbers run from 1 to Count with no gap: with pages 1, 2 and 4, Count is
-            // 3 and photoDic[3] throws KeyNotFoundException.
+            // The numbers run from 1 to Count with no gap: GetErrorMsg above refuses a folder with
+            // a gap, such as pages 1, 2 and 4, before anything is uploaded.
             for (int i = 1; i <= photoDic.Count; i++)
             {
                 var t_photo = PhotoHelper.UploadPhoto(photoDic[i]); //上传图片

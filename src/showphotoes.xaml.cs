@@ -15,28 +15,28 @@ namespace CalligraphyEditor
     /// </summary>
     public partial class ShowPhotoes : Window
     {        
-        ObservableCollection<CalligraphyEditor.CalligraphyData.T_RubbingPhoto> rubbingPhotoes;
+        ObservableCollection<T_RubbingPhoto> rubbingPhotoes;
         VMRubbingPhotos rpvm = new VMRubbingPhotos();
         BackgroundWorker bgw = new BackgroundWorker();
 
-        public ShowPhotoes(ObservableCollection<CalligraphyEditor.CalligraphyData.T_RubbingPhoto> ocl)
+        public ShowPhotoes(ObservableCollection<T_RubbingPhoto> ocl)
         {
             InitializeComponent();
             InitializeBackgroundWorker();
-            lab_u.Content = "";
+            lab_UploadState.Content = "";
             // A separate collection is copied from ocl so changes to the caller's collection do
             // not alter the upload list.
-            rubbingPhotoes = new ObservableCollection<CalligraphyEditor.CalligraphyData.T_RubbingPhoto>();
-            foreach (CalligraphyEditor.CalligraphyData.T_RubbingPhoto x in ocl)
+            rubbingPhotoes = new ObservableCollection<T_RubbingPhoto>();
+            foreach (T_RubbingPhoto x in ocl)
             {
                 rubbingPhotoes.Add(x);
             }
-            this.layoutBoot.DataContext = rubbingPhotoes;
+            this.layoutRoot.DataContext = rubbingPhotoes;
             btn_start.IsEnabled = true;
 
             // The overall bar counts finished photos, from 0 to the number of photos.
-            this.pro_UploadPhotoes1.Maximum = rubbingPhotoes.Count;
-            this.pro_UploadPhotoes1.Minimum = 0;
+            this.pro_UploadPhotoes.Maximum = rubbingPhotoes.Count;
+            this.pro_UploadPhotoes.Minimum = 0;
         }
         private void InitializeBackgroundWorker()
         {
@@ -61,7 +61,7 @@ namespace CalligraphyEditor
             }
             else
             {
-                lab_u.Content = "上传完成";
+                lab_UploadState.Content = "上传完成";
                 btn_completed.Visibility = this.Visibility;
             }
             // Start stays disabled after any outcome, so the upload runs at most once per window.
@@ -85,7 +85,7 @@ namespace CalligraphyEditor
                 // Moving the selection advances the per-photo bar to the next row; after the last
                 // photo the index equals the count and no row is selected.
                 ltb_show.SelectedIndex = e.ProgressPercentage - rubbingPhotoes.Count + 1;
-                pro_UploadPhotoes1.Value = e.ProgressPercentage - rubbingPhotoes.Count + 1;
+                pro_UploadPhotoes.Value = e.ProgressPercentage - rubbingPhotoes.Count + 1;
                 lab_UploadPercentage.Content = (e.ProgressPercentage - rubbingPhotoes.Count + 1).ToString() + "/" + rubbingPhotoes.Count.ToString();
             }
             else 
@@ -127,9 +127,9 @@ namespace CalligraphyEditor
             // Selecting the first row before starting the worker gives the first progress report a
             // container to find.
             ltb_show.SelectedIndex = 0;
-            pro_UploadPhotoes1.Visibility = this.Visibility;
+            pro_UploadPhotoes.Visibility = this.Visibility;
             btn_start.IsEnabled = false;
-            lab_u.Content = "已上传";
+            lab_UploadState.Content = "已上传";
             bgw.RunWorkerAsync();
         }
 

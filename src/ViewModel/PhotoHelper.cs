@@ -62,25 +62,25 @@ namespace CalligraphyEditor.ViewModel
 
                 for (i = 0; i < photoPaths.Length; i++)
                 {
-                    int intPath = 0;
+                    int number = 0;
                     
                     // The name before the first dot must parse as an integer, so "3.jpg" gives 3
                     // while "3a.jpg" fails.
-                    string umber = GetFileNameWithoutExtension(GetSafeFileName(photoPaths[i]));
+                    string numberText = GetFileNameWithoutExtension(GetSafeFileName(photoPaths[i]));
 
 
-                    bool parse = int.TryParse(umber, out intPath);
+                    bool parse = int.TryParse(numberText, out number);
                     if (!parse)
                     {
                         msg = "图片命名不正确，请用连续的阿拉伯数字命名";
                         return msg;
                     }
 
-                    intArr[i] = int.Parse(umber);
+                    intArr[i] = int.Parse(numberText);
 
                 }
-                var sortStrings = from pn in intArr orderby pn ascending select pn;
-                sortArr = sortStrings.ToArray();
+                var sortNumbers = from pn in intArr orderby pn ascending select pn;
+                sortArr = sortNumbers.ToArray();
                 // After sorting the numbers must be exactly 1..n, e.g. {2,1,3} passes but {1,3,4}
                 // or duplicates {1,1,2} fail.
                 for (i = 0; i < sortArr.Length; i++)
@@ -96,16 +96,16 @@ namespace CalligraphyEditor.ViewModel
                 // existing photo; the first bad name stops the check.
                 foreach (string text in txtPaths)
                 {
-                    string umber = GetFileNameWithoutExtension(GetSafeFileName(text));
-                    int unmber;
-                    bool parse = int.TryParse(umber, out i);
+                    string numberText = GetFileNameWithoutExtension(GetSafeFileName(text));
+                    int number;
+                    bool parse = int.TryParse(numberText, out i);
                     if (!parse)
                     {
                         msg = "文本文件命名不正确，请用与对应的图片名字相同的数字命名";
                         break;
                     }
-                    unmber = int.Parse(umber);
-                    if (unmber > photoPaths.Length || unmber < 1)
+                    number = int.Parse(numberText);
+                    if (number > photoPaths.Length || number < 1)
                     {
                         msg = "文本文件命名不正确，请用与对应的图片名字相同的数字命名";
                         break;
@@ -121,8 +121,8 @@ namespace CalligraphyEditor.ViewModel
         /// </summary>
         private static string GetFileNameWithoutExtension(string path)
         {
-            string path1 = GetSafeFileName(path);
-            string[] fileNameArr = path1.Split(new char[] { '.' });
+            string fileName = GetSafeFileName(path);
+            string[] fileNameArr = fileName.Split(new char[] { '.' });
             return fileNameArr[0].Trim();
         }
 

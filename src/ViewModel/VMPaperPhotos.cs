@@ -20,7 +20,7 @@ namespace CalligraphyEditor.ViewModel
     public class VMPaperPhotos
     {
         private CollectionViewSource _cvs;
-        private System.Collections.ObjectModel.ObservableCollection<CalligraphyData.T_PaperPhoto> _ocl;
+        private ObservableCollection<T_PaperPhoto> _ocl;
         private T_StelePaper _stelePaper;
 
         public CollectionViewSource Cvs
@@ -34,10 +34,10 @@ namespace CalligraphyEditor.ViewModel
             // Rows with IsDeleted null count as not deleted. Pages come sorted by PageNumber, each
             // with its photo and stele paper.
             var t =
-                from sp in App.Entities.T_PaperPhoto.Expand("T_Photo").Expand("T_StelePaper")
-                where sp.StelePaperID == _stelePaper.ID && (sp.IsDeleted == null || sp.IsDeleted == false)
-                orderby sp.PageNumber
-                select sp;
+                from pp in App.Entities.T_PaperPhoto.Expand("T_Photo").Expand("T_StelePaper")
+                where pp.StelePaperID == _stelePaper.ID && (pp.IsDeleted == null || pp.IsDeleted == false)
+                orderby pp.PageNumber
+                select pp;
             _ocl = new ObservableCollection<T_PaperPhoto>(t);
             _cvs = new CollectionViewSource();
             _cvs.Source = _ocl;

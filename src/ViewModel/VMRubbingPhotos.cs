@@ -160,7 +160,7 @@ namespace CalligraphyEditor.ViewModel
 
 
                 }
-                catch (System.Data.Services.Client.DataServiceRequestException)
+                catch (DataServiceRequestException)
                 {
                     // The failed record leaves the shared context, so no later save sends it again.
                     App.Entities.Detach(t_RubbingPhoto);
